@@ -442,7 +442,7 @@ public partial class DownloadProgressWindow
         var window = _speedHistory.Samples;
         // A peak of 0 is raised to 1 in the scale, so an all-zero history draws a flat line at the
         // bottom rather than dividing by zero.
-        double peak = window.Count == 0 ? 0 : window.Max(sample => sample.Bps);
+        double peak = window.Count == 0 ? 0 : window.Max(sample => sample.Speed);
         var points = new PointCollection();
         foreach ((double at, double bps) in window)
         {
@@ -467,7 +467,7 @@ public partial class DownloadProgressWindow
         return TransferPresentation.Remaining(item.TotalBytes, item.DownloadedBytes, speedBytesPerSecond);
     }
 
-    private static String FormatSize(Int64 bytes)
+    internal static String FormatSize(Int64 bytes)
     {
         String[] units = { "B", "KB", "MB", "GB", "TB" };
         Double value = bytes;

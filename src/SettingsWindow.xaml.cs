@@ -242,7 +242,7 @@ public partial class SettingsWindow : Window
         // Built-in categories are opened with the name locked. The edited values are copied onto
         // the existing object instead of replacing it, so the combo box keeps the same selected
         // item.
-        var dialog = new AddCategoryWindow(category, lockCategoryName: category.IsBuiltIn)
+        var dialog = new AddCategoryWindow(category, isNameReadOnly: category.IsBuiltIn)
         {
             Owner = this
         };

@@ -2,7 +2,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using DownloadManager.UI.Models;
-using DownloadManager.UI.ViewModels;
 using Microsoft.Win32;
 
 namespace DownloadManager.UI.Services;

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using DownloadManager.UI.ViewModels;
 
 namespace DownloadManager.UI.Services;
 

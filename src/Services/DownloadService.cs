@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using DownloadManager.UI.Models;
-using DownloadManager.UI.ViewModels;
 
 namespace DownloadManager.UI.Services;
 
@@ -11,4 +10,4 @@ public sealed record LicenseStatus(
     string Description,
     int TrialDaysLeft = 0,
     string CheckoutUrl = "");
-public enum LicenseAccess { AllowedTrial, AllowedLicensed, Blocked }
+public enum LicenseAccess { NotEnforced, Trial, Licensed, Blocked }

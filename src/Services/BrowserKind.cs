@@ -1,0 +1,8 @@
+namespace DownloadManager.UI.Services;
+
+public enum BrowserKind
+{
+    Chrome,
+    Edge,
+    Firefox
+}
