@@ -254,7 +254,10 @@ public partial class SettingsWindow : Window
 
         category.Name = dialog.Category.Name;
         category.FileTypes = dialog.Category.FileTypes;
+        category.UseSitesOnly = dialog.Category.UseSitesOnly;
+        category.SitePatterns = dialog.Category.SitePatterns;
         category.DefaultFolder = dialog.Category.DefaultFolder;
+        category.RememberLastSavePath = dialog.Category.RememberLastSavePath;
         // A category that is already built-in stays built-in. Only a custom category can take the
         // dialog's flag.
         if (!category.IsBuiltIn)
