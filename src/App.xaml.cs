@@ -36,7 +36,7 @@ public partial class App : Application
         }
 
         ServiceClient.EnsureServiceStarted();
-        var mainWindow = new MainWindow(settings);
+        var mainWindow = new MainWindow();
         MainWindow = mainWindow;
         if (startInTray)
         {

@@ -19,13 +19,14 @@ public partial class MainWindow : Window
     private readonly ServiceClient _serviceClient = new();
     private readonly SettingsService _settingsService = new();
     private readonly DispatcherTimer _refreshTimer = new() { Interval = TimeSpan.FromSeconds(1) };
-    private AppSettings _settings;
     private bool _refreshInProgress;
 
-    public MainWindow(AppSettings settings)
+    /// <summary>
+    /// Other windows save settings.json too, so no copy is kept here: each use loads the file.
+    /// </summary>
+    public MainWindow()
     {
         InitializeComponent();
-        _settings = settings;
         CaptureDiagnosticsListBox.ItemsSource = CaptureDiagnostics.Entries;
         _refreshTimer.Tick += RefreshTimer_Tick;
         Loaded += MainWindow_Loaded;
@@ -113,11 +114,8 @@ public partial class MainWindow : Window
 
     private void Settings_Click(object sender, RoutedEventArgs e)
     {
-        var dialog = new SettingsWindow(_settings) { Owner = this };
-        if (dialog.ShowDialog() == true)
-        {
-            _settings = dialog.Settings;
-        }
+        // SettingsWindow saves on Apply and OK itself, so its result is not kept.
+        new SettingsWindow(_settingsService.Load()) { Owner = this }.ShowDialog();
     }
 
     private void BrowserSetup_Click(object sender, RoutedEventArgs e)
@@ -169,8 +167,9 @@ public partial class MainWindow : Window
     /// </summary>
     public async Task AddDownloadAsync(string url, string fileName)
     {
-        var dialog = new AddDownloadWindow(_settings.DownloadCategories) { Owner = this };
-        dialog.Populate(url, fileName, _settings.DefaultDownloadFolder);
+        var settings = _settingsService.Load();
+        var dialog = new AddDownloadWindow(settings.DownloadCategories) { Owner = this };
+        dialog.Populate(url, fileName, settings.DefaultDownloadFolder);
         if (dialog.ShowDialog() != true)
         {
             return;
@@ -233,18 +232,20 @@ public partial class MainWindow : Window
     /// <summary>
     /// The dialog edits clones of the categories, so they are read back here; the chosen folder
     /// becomes the category's folder when the dialog, the category or the settings ask for it.
+    /// The file is loaded again, since a progress window may have saved while the dialog was open.
     /// </summary>
     private void SaveCategories(AddDownloadWindow dialog)
     {
-        _settings.DownloadCategories = dialog.Categories.ToList();
-        var category = _settings.DownloadCategories.FirstOrDefault(item => string.Equals(item.Name, dialog.SelectedCategoryName, StringComparison.OrdinalIgnoreCase));
+        var settings = _settingsService.Load();
+        settings.DownloadCategories = dialog.Categories.ToList();
+        var category = settings.DownloadCategories.FirstOrDefault(item => string.Equals(item.Name, dialog.SelectedCategoryName, StringComparison.OrdinalIgnoreCase));
         if (category is not null
-            && (dialog.RememberPathForCategory || category.RememberLastSavePath || _settings.ChangeCategoryFolderOnLastSelected))
+            && (dialog.RememberPathForCategory || category.RememberLastSavePath || settings.ChangeCategoryFolderOnLastSelected))
         {
             category.DefaultFolder = dialog.OutputPath;
         }
 
-        _settingsService.Save(_settings);
+        _settingsService.Save(settings);
     }
 
     private async Task ResumeExistingAsync(DownloadItemViewModel existing)
@@ -255,8 +256,9 @@ public partial class MainWindow : Window
             completeWindow.ShowDialog();
             if (completeWindow.DontShowAgain)
             {
-                _settings.ShowDownloadCompleteDialog = false;
-                _settingsService.Save(_settings);
+                var settings = _settingsService.Load();
+                settings.ShowDownloadCompleteDialog = false;
+                _settingsService.Save(settings);
             }
 
             return;
@@ -326,7 +328,7 @@ public partial class MainWindow : Window
     /// Whatever starts or resumes a transfer passes the licence gate first.
     /// </summary>
     private Task<bool> EnsureEntitledAsync() =>
-        new LicensingService().EnsureEntitledAsync(this, _settings.LicenseServerUrl);
+        new LicensingService().EnsureEntitledAsync(this, _settingsService.Load().LicenseServerUrl);
 
     private async Task RunServiceActionAsync(string action, Func<Task<bool>> request)
     {
