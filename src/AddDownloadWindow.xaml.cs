@@ -9,8 +9,8 @@ public partial class AddDownloadWindow : Window
 {
     private readonly List<DownloadCategorySetting> _categories;
     /// <summary>
-    /// Fallback folder shown until Populate supplies a path; the category handler also treats this
-    /// value as "not chosen by the user".
+    /// Fallback folder shown until Populate supplies a path, or takes the first category's folder
+    /// when none is given; the category handler also treats this value as "not chosen by the user".
     /// </summary>
     private string _initialOutputPath = "C:\\Users\\Public\\Downloads";
     private string _fileName = string.Empty;
@@ -56,6 +56,12 @@ public partial class AddDownloadWindow : Window
             _initialOutputPath = outputPath.Trim();
             OutputPathTextBox.Text = _initialOutputPath;
             PathSummaryText.Text = _initialOutputPath;
+        }
+        else if (!string.IsNullOrWhiteSpace(OutputPathTextBox.Text))
+        {
+            // The constructor filled the box with the first category's folder, which the user did
+            // not choose either, so the matching category below may still replace it.
+            _initialOutputPath = OutputPathTextBox.Text.Trim();
         }
 
         // Category selection runs after the output path is set, so the selection handler sees the
