@@ -252,6 +252,14 @@ public partial class SettingsWindow : Window
             return;
         }
 
+        // A rename onto another category's name is rejected as on creation; a change of case
+        // alone is kept.
+        if (_downloadCategories.Any(item => !ReferenceEquals(item, category) && string.Equals(item.Name, dialog.Category.Name, StringComparison.OrdinalIgnoreCase)))
+        {
+            MessageBox.Show(this, "A category with that name already exists.", "Category", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         category.Name = dialog.Category.Name;
         category.FileTypes = dialog.Category.FileTypes;
         category.UseSitesOnly = dialog.Category.UseSitesOnly;
