@@ -252,8 +252,8 @@ public partial class DownloadProgressWindow
 
         UpdateConnectionRows(item);
         UpdateSegmentStrip(item);
-        // While merging, the merge message set above is kept instead of the chunk count.
-        if (!IsMerging(item))
+        // While finalizing or merging, the message set above is kept instead of the chunk count.
+        if (item.FinalizeTotal <= 0 && !IsMerging(item))
         {
             SegmentsStatusText.Text = item.Segments.Count > 0
                 ? $"{item.Segments.Count} chunks · up to {Math.Max(1, item.ConnectionCount)} connections"
