@@ -292,6 +292,8 @@ public partial class DownloadProgressWindow
             completeWindow.ShowDialog();
             if (completeWindow.DontShowAgain)
             {
+                // Loaded again, so settings saved elsewhere while this download ran are kept.
+                _settings = _settingsService.Load();
                 _settings.ShowDownloadCompleteDialog = false;
                 try
                 {
