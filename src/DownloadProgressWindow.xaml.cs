@@ -49,6 +49,7 @@ public partial class DownloadProgressWindow
     private Boolean _completionDialogShown;
     private Boolean _suppressOptionEvents;
     private Boolean _useSpeedLimiter;
+    private Boolean _speedLimiterPending;
     private Int32 _maxSpeedKilobytesPerSecond;
     private Boolean _rememberSpeedLimiter;
     private Boolean _showDownloadCompleteDialog;
@@ -151,6 +152,11 @@ public partial class DownloadProgressWindow
             }
 
             ApplyDownload(item);
+            if (_speedLimiterPending)
+            {
+                await PushSpeedLimiterAsync();
+            }
+
             await HandleCompletionAsync(item);
         }
         catch (Exception ex)
@@ -729,10 +735,12 @@ public partial class DownloadProgressWindow
         try
         {
             await _serviceClient.SetSpeedLimiterAsync(_downloadId, _useSpeedLimiter, _maxSpeedKilobytesPerSecond);
+            _speedLimiterPending = false;
         }
         catch
         {
             // Service may be busy with finalization; the next toggle or refresh will retry.
+            _speedLimiterPending = true;
         }
     }
 
