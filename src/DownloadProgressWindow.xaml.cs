@@ -342,18 +342,11 @@ public partial class DownloadProgressWindow
             // replaces this state with what the service reports.
             ApplyTransientStatus(resume ? "Starting" : "Paused");
 
-            Boolean ok = resume
-                ? await _serviceClient.ResumeDownloadAsync(_downloadId)
-                : await _serviceClient.PauseDownloadAsync(_downloadId);
+            await (resume
+                ? _serviceClient.ResumeDownloadAsync(_downloadId)
+                : _serviceClient.PauseDownloadAsync(_downloadId));
 
-            if (ok)
-            {
-                await RefreshAsync();
-            }
-            else
-            {
-                await RefreshAsync();
-            }
+            await RefreshAsync();
         }
         catch (Exception ex)
         {
